@@ -510,8 +510,6 @@ namespace WikiSearch
 
                 if (LooksLikeSearchResultsPage(absoluteUrl, html))
                 {
-                    // TryLoadFirstSearchResultDocumentAsync is called here, but its code is not in
-                    // this file.
                     WikiPageDocument? firstResult = await TryLoadFirstSearchResultDocumentAsync(absoluteUrl, html, cancellationToken).ConfigureAwait(false);
                     return firstResult;
                 }
@@ -523,6 +521,31 @@ namespace WikiSearch
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Loads the first hit of a search results page as LoadPageAsync does for its search
+        /// fallback: through the parse API by the hit's title, else by the hit's URL. Null when the
+        /// page has no hit.
+        /// </summary>
+        private async Task<WikiPageDocument?> TryLoadFirstSearchResultDocumentAsync(string searchUrl, string searchHtml, CancellationToken cancellationToken)
+        {
+            string firstResultUrl = ExtractFirstSearchResultUrl(searchHtml);
+            if (firstResultUrl.Length == 0)
+            {
+                return null;
+            }
+
+            if (TryExtractTitleFromWikiUrl(firstResultUrl, out string firstTitle))
+            {
+                WikiPageDocument? fromParse = await TryLoadByParseApiAsync(firstTitle, cancellationToken).ConfigureAwait(false);
+                if (fromParse != null)
+                {
+                    return fromParse;
+                }
+            }
+
+            return await TryLoadByUrlAsync(firstResultUrl, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
