@@ -485,7 +485,8 @@ internal sealed class WikiPageRenderer {
 
     private static void AppendInlineNode(XNode node, StringBuilder sb) {
         if (node is XText text) {
-            string normalized = NormalizeInlineText(text.Value);
+            // Whitespace is collapsed, not trimmed, so words stay apart around bold text and links.
+            string normalized = MultiWhitespaceRegex.Replace(WebUtility.HtmlDecode(text.Value).Replace('\u00A0', ' '), " ");
             if (normalized.Length > 0) {
                 sb.Append(EscapeVtml(normalized));
             }
