@@ -13,8 +13,8 @@ namespace WikiSearch
 {
     internal sealed class MediaWikiClient
     {
-        private const string WikiBaseUrl = "https://wiki.vintagestory.at";
-        private const string WikiHost = "wiki.vintagestory.at";
+        internal static readonly string WikiBaseUrl = Environment.GetEnvironmentVariable("WIKISEARCH_WIKI_URL") ?? "https://wiki.vintagestory.at";
+        internal static readonly string WikiHost = new Uri(WikiBaseUrl).Host;
 
         private readonly HttpClient httpClient;
         private readonly TimeSpan cacheTtl;

@@ -709,7 +709,7 @@ internal sealed class WikiPageRenderer {
         }
 
         if (value.StartsWith("/", StringComparison.Ordinal)) {
-            return "https://wiki.vintagestory.at" + value;
+            return MediaWikiClient.WikiBaseUrl + value;
         }
 
         return value;

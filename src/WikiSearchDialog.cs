@@ -35,7 +35,7 @@ namespace WikiSearch
         private const double ContentViewportHeight = 560;
         private const double ScrollbarWidth = 20;
         private const double ScrollWheelStep = 72;
-        private const string WikiBaseUrl = "https://wiki.vintagestory.at";
+        private static readonly string WikiBaseUrl = MediaWikiClient.WikiBaseUrl;
 
         private readonly ICoreClientAPI clientApi;
         private readonly MediaWikiClient mediaWikiClient;
@@ -928,7 +928,7 @@ namespace WikiSearch
                 new WikiPageDocument
                 {
                     Title = "Wiki Browser",
-                    Url = "https://wiki.vintagestory.at/wiki/Main_Page",
+                    Url = WikiBaseUrl + "/wiki/Main_Page",
                     ContentHtml = fallbackHtml,
                     ContentText = "Wiki browser ready.",
                 },
@@ -1041,7 +1041,7 @@ namespace WikiSearch
         private static bool LooksLikeWikiUrl(string value)
         {
             return Uri.TryCreate(value, UriKind.Absolute, out Uri? uri)
-                && uri.Host.Equals("wiki.vintagestory.at", StringComparison.OrdinalIgnoreCase);
+                && uri.Host.Equals(MediaWikiClient.WikiHost, StringComparison.OrdinalIgnoreCase);
         }
 
         private string NormalizeLinkTarget(string href)
