@@ -49,6 +49,7 @@ namespace WikiSearch
         private CancellationTokenSource? suggestionRequestCts;
         private bool suppressQueryChanged;
         private bool suppressHistoryPush;
+        private bool suppressScrollbarChanged;
         private int selectedLanguageIndex;
         private double contentScrollY;
         private ElementBounds? contentBounds;
@@ -677,9 +678,15 @@ namespace WikiSearch
 
         private void OnScrollbarChanged(float value)
         {
+            // SetHeights in SyncScrollbar reports the scrollbar's old position; that echo is not a
+            // scroll, or it would undo the new one.
+            if (suppressScrollbarChanged)
+            {
+                return;
+            }
+
             double newScroll = ClampScroll(value);
-            // Changes under half a pixel skip the relayout; this also stops the scrollbar's own
-            // update in SyncScrollbar from echoing back as a scroll.
+            // Changes under half a pixel skip the relayout.
             if (Math.Abs(newScroll - contentScrollY) < 0.5)
             {
                 return;
@@ -720,7 +727,16 @@ namespace WikiSearch
             // The scrollbar total is never below the viewport height, so a short page shows a
             // full-size handle.
             float maxScroll = (float)Math.Max(ContentViewportHeight, currentDocument?.TotalHeight ?? ContentViewportHeight);
-            scrollbar.SetHeights((float)ContentViewportHeight, maxScroll);
+            suppressScrollbarChanged = true;
+            try
+            {
+                scrollbar.SetHeights((float)ContentViewportHeight, maxScroll);
+            }
+            finally
+            {
+                suppressScrollbarChanged = false;
+            }
+
             scrollbar.CurrentYPosition = (float)contentScrollY;
         }
 
