@@ -790,7 +790,8 @@ namespace WikiSearch
             ctx.Save();
             try
             {
-                ctx.Rectangle(bounds.absX, bounds.absY, bounds.OuterWidth, bounds.OuterHeight);
+                // Custom draws get a surface of their own, so (0, 0) is the element's top-left.
+                ctx.Rectangle(0, 0, bounds.OuterWidth, bounds.OuterHeight);
                 ctx.SetSourceRGBA(box.FillColor[0], box.FillColor[1], box.FillColor[2], box.FillColor[3]);
                 ctx.FillPreserve();
                 ctx.LineWidth = box.BorderWidth;
@@ -815,7 +816,7 @@ namespace WikiSearch
             ctx.Save();
             try
             {
-                ctx.Rectangle(bounds.absX, bounds.absY, bounds.OuterWidth, bounds.OuterHeight);
+                ctx.Rectangle(0, 0, bounds.OuterWidth, bounds.OuterHeight);
                 ctx.SetSourceRGBA(0.1, 0.1, 0.1, 0.92);
                 ctx.FillPreserve();
                 ctx.LineWidth = 1;
@@ -823,10 +824,10 @@ namespace WikiSearch
                 ctx.Stroke();
 
                 // Diagonal cross marks an image that is still loading or failed.
-                ctx.MoveTo(bounds.absX, bounds.absY);
-                ctx.LineTo(bounds.absX + bounds.OuterWidth, bounds.absY + bounds.OuterHeight);
-                ctx.MoveTo(bounds.absX + bounds.OuterWidth, bounds.absY);
-                ctx.LineTo(bounds.absX, bounds.absY + bounds.OuterHeight);
+                ctx.MoveTo(0, 0);
+                ctx.LineTo(bounds.OuterWidth, bounds.OuterHeight);
+                ctx.MoveTo(bounds.OuterWidth, 0);
+                ctx.LineTo(0, bounds.OuterHeight);
                 ctx.SetSourceRGBA(0.28, 0.28, 0.28, 0.95);
                 ctx.Stroke();
             }
