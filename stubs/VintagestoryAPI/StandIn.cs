@@ -16,9 +16,15 @@ namespace Vintagestory.StandIn
 {
     public sealed class ClientApi : ICoreClientAPI
     {
-        private static long activeHttpRequests;
-        private static readonly MeterListener HttpListener = StartHttpListener();
+        private static long httpInUse;
+        private static readonly MeterListener HttpListener;
         internal readonly int MainThreadId = Environment.CurrentManagedThreadId;
+
+        /// <summary>Runs before the first client exists, so every HTTP request is counted from its start.</summary>
+        static ClientApi()
+        {
+            HttpListener = StartHttpListener();
+        }
 
         public ClientApi()
         {
@@ -49,16 +55,22 @@ namespace Vintagestory.StandIn
         }
 
         /// <summary>
-        /// Runs frames until nothing has happened for the quiet time: no main-thread task and no HTTP
-        /// request in flight anywhere in the process. Gives up after the limit.
+        /// Runs frames until nothing has happened for the quiet time: no main-thread task, no HTTP
+        /// request in flight and no work on other threads (the process spends next to no CPU time).
+        /// Gives up after the limit.
         /// </summary>
         public void RunFramesUntilQuiet(int quietMs = 400, int limitMs = 60000)
         {
+            using Process process = Process.GetCurrentProcess();
             Stopwatch total = Stopwatch.StartNew(), quiet = Stopwatch.StartNew();
+            TimeSpan cpu = process.TotalProcessorTime;
             while (quiet.ElapsedMilliseconds < quietMs && total.ElapsedMilliseconds < limitMs)
             {
-                if (RunFrame() > 0 || Interlocked.Read(ref activeHttpRequests) > 0) quiet.Restart();
+                bool busy = RunFrame() > 0 || Interlocked.Read(ref httpInUse) > 0;
                 Thread.Sleep(15);
+                process.Refresh();
+                if (busy || process.TotalProcessorTime - cpu > TimeSpan.FromMilliseconds(5)) quiet.Restart();
+                cpu = process.TotalProcessorTime;
             }
         }
 
@@ -67,9 +79,15 @@ namespace Vintagestory.StandIn
             MeterListener listener = new();
             listener.InstrumentPublished = (instrument, l) =>
             {
-                if (instrument.Meter.Name == "System.Net.Http" && instrument.Name == "http.client.active_requests") l.EnableMeasurementEvents(instrument);
+                if (instrument.Meter.Name == "System.Net.Http" && instrument.Name is "http.client.active_requests" or "http.client.open_connections") l.EnableMeasurementEvents(instrument);
             };
-            listener.SetMeasurementEventCallback<long>((instrument, value, tags, state) => Interlocked.Add(ref activeHttpRequests, value));
+            // A connection counts while in use: a response's body is read after its request is done.
+            listener.SetMeasurementEventCallback<long>((instrument, value, tags, state) =>
+            {
+                bool inUse = instrument.Name == "http.client.active_requests";
+                foreach (KeyValuePair<string, object> tag in tags) inUse |= tag.Key == "http.connection.state" && "active".Equals(tag.Value);
+                if (inUse) Interlocked.Add(ref httpInUse, value);
+            });
             listener.Start();
             return listener;
         }
