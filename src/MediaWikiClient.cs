@@ -406,8 +406,9 @@ namespace WikiSearch
                     continue;
                 }
 
-                // Relative links are made absolute on the wiki base before they are localized.
-                if (!Uri.TryCreate(href, UriKind.Absolute, out Uri? absoluteUri))
+                // Relative links are made absolute on the wiki base before they are localized. A
+                // path such as "/Iron" is relative here, though on Unix it parses as a file URI.
+                if (href.StartsWith("/", StringComparison.Ordinal) || !Uri.TryCreate(href, UriKind.Absolute, out Uri? absoluteUri))
                 {
                     if (!href.StartsWith("/", StringComparison.Ordinal))
                     {
@@ -1162,8 +1163,9 @@ namespace WikiSearch
             }
 
             // An absolute href is returned without localization, while relative ones below go
-            // through LocalizeWikiUrl.
-            if (Uri.TryCreate(href, UriKind.Absolute, out Uri? absolute))
+            // through LocalizeWikiUrl. Hrefs from "/" are relative, though on Unix they parse as
+            // file URIs.
+            if (!href.StartsWith("/", StringComparison.Ordinal) && Uri.TryCreate(href, UriKind.Absolute, out Uri? absolute))
             {
                 return absolute.ToString();
             }

@@ -20,6 +20,9 @@ public class MediaWikiClientTests
 
         Assert.Equal(new[] { "Iron" }, (await client.GetSuggestionsAsync("iron", 0, default)).Select(s => s.Title));
         Assert.Empty(await client.GetSuggestionsAsync(" ", 10, default));
+
+        client.LanguageCode = "de";
+        Assert.All(await client.GetSuggestionsAsync("bloomery", 10, default), s => Assert.StartsWith(Wiki + "/", s.Url));
     }
 
     [Fact]

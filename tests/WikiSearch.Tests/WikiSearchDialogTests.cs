@@ -53,6 +53,8 @@ public class WikiSearchDialogTests
 
         window.Open("bloomery");
         Assert.Equal("Loaded: Iron", window.Status);
+        window.Open(Wiki + "/index.php?search=bloomery");
+        Assert.Equal("Loaded: Iron", window.Status);
 
         window.Open(Wiki + "/index.php?search=iron&title=Special%3ASearch&fulltext=1");
         Assert.Equal("Loaded: Search results for \"iron\"", window.Status);
