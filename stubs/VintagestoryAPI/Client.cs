@@ -63,11 +63,6 @@ namespace Vintagestory.API.Client
             this.capi = capi;
         }
 
-        public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) : this(capi)
-        {
-            TextureId = textureId; Width = width; Height = height;
-        }
-
         public virtual void Dispose()
         {
             if (TextureId != 0) capi.Gui.DeleteTexture(TextureId);

@@ -23,13 +23,11 @@ namespace Vintagestory.API.Client
         private bool composed;
         private bool disposed;
 
-        public readonly string DialogName;
         public readonly ElementBounds Bounds;
         public readonly List<GuiElement> Elements = new();
 
-        internal GuiComposer(string dialogName, ElementBounds bounds)
+        internal GuiComposer(ElementBounds bounds)
         {
-            DialogName = dialogName;
             Bounds = bounds;
         }
 

@@ -175,7 +175,7 @@ namespace Vintagestory.StandIn
 
         public IEnumerable<GuiDialog> OpenedGuis => focused.Where(d => d.IsOpened());
 
-        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new(dialogName, bounds);
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new(bounds);
 
         public void RequestFocus(GuiDialog guiDialog)
         {
