@@ -164,24 +164,10 @@ namespace WikiSearch
 
             string searchUrl = BuildSearchUrl(lookupInput);
             string searchHtml = await GetTextAsync(searchUrl, cancellationToken).ConfigureAwait(false);
-            string firstResultUrl = ExtractFirstSearchResultUrl(searchHtml);
-
-            if (firstResultUrl.Length > 0)
+            WikiPageDocument? firstResult = await TryLoadFirstSearchResultDocumentAsync(searchUrl, searchHtml, cancellationToken).ConfigureAwait(false);
+            if (firstResult != null)
             {
-                if (TryExtractTitleFromWikiUrl(firstResultUrl, out string firstTitle))
-                {
-                    WikiPageDocument? fromParse = await TryLoadByParseApiAsync(firstTitle, cancellationToken).ConfigureAwait(false);
-                    if (fromParse != null)
-                    {
-                        return fromParse;
-                    }
-                }
-
-                WikiPageDocument? fromUrl = await TryLoadByUrlAsync(firstResultUrl, cancellationToken).ConfigureAwait(false);
-                if (fromUrl != null)
-                {
-                    return fromUrl;
-                }
+                return firstResult;
             }
 
             // Even an empty or unparsable search page produces a document, using the placeholder
@@ -525,9 +511,8 @@ namespace WikiSearch
         }
 
         /// <summary>
-        /// Loads the first hit of a search results page as LoadPageAsync does for its search
-        /// fallback: through the parse API by the hit's title, else by the hit's URL. Null when the
-        /// page has no hit.
+        /// Loads the first hit of a search results page: through the parse API by the hit's title,
+        /// else by the hit's URL. Null when the page has no hit or the hit doesn't load.
         /// </summary>
         private async Task<WikiPageDocument?> TryLoadFirstSearchResultDocumentAsync(string searchUrl, string searchHtml, CancellationToken cancellationToken)
         {
