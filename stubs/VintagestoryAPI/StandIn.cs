@@ -55,22 +55,16 @@ namespace Vintagestory.StandIn
         }
 
         /// <summary>
-        /// Runs frames until nothing has happened for the quiet time: no main-thread task, no HTTP
-        /// request in flight and no work on other threads (the process spends next to no CPU time).
-        /// Gives up after the limit.
+        /// Runs frames until nothing has happened for the quiet time: no main-thread task and no HTTP
+        /// request or response in flight anywhere in the process. Gives up after the limit.
         /// </summary>
         public void RunFramesUntilQuiet(int quietMs = 400, int limitMs = 60000)
         {
-            using Process process = Process.GetCurrentProcess();
             Stopwatch total = Stopwatch.StartNew(), quiet = Stopwatch.StartNew();
-            TimeSpan cpu = process.TotalProcessorTime;
             while (quiet.ElapsedMilliseconds < quietMs && total.ElapsedMilliseconds < limitMs)
             {
-                bool busy = RunFrame() > 0 || Interlocked.Read(ref httpInUse) > 0;
+                if (RunFrame() > 0 || Interlocked.Read(ref httpInUse) > 0) quiet.Restart();
                 Thread.Sleep(15);
-                process.Refresh();
-                if (busy || process.TotalProcessorTime - cpu > TimeSpan.FromMilliseconds(5)) quiet.Restart();
-                cpu = process.TotalProcessorTime;
             }
         }
 

@@ -4,7 +4,7 @@ using Vintagestory.StandIn;
 using WikiSearch;
 using Xunit;
 
-// One client at a time: a client waits for quiet, and the HTTP requests and CPU time it watches are the whole process's.
+// One client at a time: a client waits for quiet, and the HTTP requests it watches are the whole process's.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
@@ -45,7 +45,14 @@ internal sealed class WikiWindow : IDisposable
     public void Drag(float y) => Act(() => Get<GuiElementScrollbar>("contentScrollbar").DragTo(y));
 
     /// <summary>The scroll position and its maximum, from the info line.</summary>
-    public (int Y, int Max) Scroll => Info[(Info.LastIndexOf(' ') + 1)..].Split('/').Select(int.Parse).ToArray() switch { var v => (v[0], v[1]) };
+    public (int Y, int Max) Scroll
+    {
+        get
+        {
+            int[] values = Info[(Info.LastIndexOf(' ') + 1)..].Split('/').Select(int.Parse).ToArray();
+            return (values[0], values[1]);
+        }
+    }
 
     public void Wheel(int notches)
     {
