@@ -13,6 +13,7 @@ namespace WikiSearch;
 internal sealed class WikiPageRenderer {
     private static readonly Regex TagRegex = new("<[^>]+>", RegexOptions.Compiled);
     private static readonly Regex MultiWhitespaceRegex = new(@"\s+", RegexOptions.Compiled);
+    private static readonly Regex NamedEntityRegex = new("&([A-Za-z][A-Za-z0-9]*);", RegexOptions.Compiled);
     private static readonly string[] SkipClassTokens = {
         "mw-pt-languages",
         "navigation-not-searchable",
@@ -614,7 +615,7 @@ internal sealed class WikiPageRenderer {
         }
 
         string style = element.Attribute("style")?.Value ?? string.Empty;
-        if (style.IndexOf("display:none", StringComparison.OrdinalIgnoreCase) >= 0) {
+        if (style.Replace(" ", string.Empty).IndexOf("display:none", StringComparison.OrdinalIgnoreCase) >= 0) {
             return true;
         }
 
@@ -716,7 +717,8 @@ internal sealed class WikiPageRenderer {
     }
 
     private static string NormalizeHtmlForXml(string html) {
-        return (html ?? string.Empty).Replace("&nbsp;", "&#160;");
+        return NamedEntityRegex.Replace((html ?? string.Empty).Replace("&nbsp;", "&#160;"),
+            match => match.Groups[1].Value is "amp" or "lt" or "gt" or "quot" or "apos" ? match.Value : WebUtility.HtmlDecode(match.Value));
     }
 
     private static string NormalizeInlineText(string? value) {
@@ -767,9 +769,8 @@ internal sealed class WikiPageRenderer {
         foreach (string hardParagraph in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')) {
             if (hardParagraph.Length == 0) {
                 // The HTML is wrapped in a single root because the content may hold several
-                // top-level nodes, which XML does not allow. &nbsp; is replaced because the XML
-                // parser only knows the five XML entities, and any other named entity makes the
-                // parse throw.
+                // top-level nodes, which XML does not allow. &nbsp; is replaced, and any other
+                // named entity decoded, because the XML parser only knows the five XML entities.
                 wrappedLines++;
                 continue;
             }
@@ -887,7 +888,8 @@ internal sealed class WikiPageRenderer {
                 double boxWidth = imageWidth + BoxPadding * 2;
                 double boxHeight = imageHeight + BoxPadding * 2 + (image.AltText.Length > 0 ? LineHeight(WikiTextStyle.Caption) + SmallGap : 0);
                 double boxX = contentWidth - boxWidth;
-                double boxY = currentY;
+                // A float still active above holds the right edge, so this one stacks below it.
+                double boxY = Math.Max(currentY, activeFloatBottom);
 
                 document.Elements.Add(new WikiBoxElement {
                     X = boxX,
@@ -966,7 +968,7 @@ internal sealed class WikiPageRenderer {
             double innerPadding = BoxPadding;
             double innerWidth = width - innerPadding * 2;
             double boxX = contentWidth - width;
-            double boxY = currentY;
+            double boxY = Math.Max(currentY, activeFloatBottom);
             double cursorY = boxY + BoxPadding;
 
             List<WikiRenderElement> localElements = new();

@@ -17,8 +17,9 @@ public class WikiPageRendererTests
         WikiRenderDocument document = Render(
             "<div class=\"mw-parser-output\">"
             + "<table class=\"infobox\" style=\"float:right; width:300px;\"><caption>Iron</caption><tr><th>Type</th><td>Metal</td></tr></table>"
+            + "<table class=\"infobox\"><tr><td>Second float</td></tr></table>"
             + "<h2><span class=\"mw-headline\" id=\"Smelting\">Smelting</span><span class=\"mw-editsection\">edit</span></h2>"
-            + "<p>Beside the <b>infobox</b>&nbsp;text.</p>"
+            + "<p>Beside the <b>infobox</b>&nbsp;text &mdash; two.</p>"
             + "<table class=\"wikitable\"><tr><th>Ore</th><th>Units</th></tr><tr><td>Hematite</td><td>5</td></tr></table>"
             + "<ol><li>Find</li><li>Mine<ul><li>Deep</li></ul></li></ol>"
             + "<p><a href=\"/File:Iron_ingot.png\" class=\"image\"><img alt=\"Iron ingot\" src=\"/images/2/2d/Iron_ingot.png\" width=\"64\" height=\"48\" /></a></p>"
@@ -28,7 +29,8 @@ public class WikiPageRendererTests
         Assert.Equal(Width - 300, infobox.X);
         Assert.True(document.TotalHeight >= infobox.Y + infobox.Height);
         Assert.Equal(Text(document, "Smelting").Y, document.Anchors["Smelting"]);
-        Assert.Equal(Width - 316, Text(document, "Beside the <strong>infobox</strong> text.").Width);
+        Assert.True(Text(document, "Second float").Y > infobox.Y + infobox.Height, "a second float stacks below the first");
+        Assert.Equal(Width - 316, Text(document, "Beside the <strong>infobox</strong> text — two.").Width);
         Assert.Equal(WikiTextStyle.InfoboxCell, Text(document, "Metal").Style);
 
         WikiTextElement hematite = Text(document, "Hematite");
