@@ -127,7 +127,7 @@ namespace WikiSearch
                 {
                     if (UseLocalizedUrls)
                     {
-                        WikiPageDocument? localizedFromParse = await TryLoadByUrlAsync(BuildPreferredPageUrl(fromParse.Title), cancellationToken).ConfigureAwait(false);
+                        WikiPageDocument? localizedFromParse = await TryLoadByUrlAsync(fromParse.Url, cancellationToken).ConfigureAwait(false);
                         if (localizedFromParse != null)
                         {
                             return localizedFromParse;
