@@ -350,9 +350,10 @@ namespace WikiSearch
 
             historyIndex--;
             // Back and forward reuse existing entries, so this stops RecordHistory from treating
-            // the load as a new page and dropping forward entries.
-            suppressHistoryPush = true;
+            // the load as a new page and dropping forward entries. It is set after BeginRequest,
+            // which clears it for every other request.
             BeginRequest("Loading previous page...", token => LoadPageAsync(history[historyIndex], token));
+            suppressHistoryPush = true;
             return true;
         }
 
@@ -366,8 +367,8 @@ namespace WikiSearch
 
             historyIndex++;
             // Same as Back: moving through history must not truncate the list.
-            suppressHistoryPush = true;
             BeginRequest("Loading next page...", token => LoadPageAsync(history[historyIndex], token));
+            suppressHistoryPush = true;
             return true;
         }
 
@@ -481,6 +482,7 @@ namespace WikiSearch
             {
                 if (page == null)
                 {
+                    suppressHistoryPush = false;
                     SetStatus("Page load failed: no content returned.", false);
                     return;
                 }
@@ -636,6 +638,7 @@ namespace WikiSearch
             // Only one page request at a time: the previous token is cancelled before the new one
             // starts.
             CancelInFlightRequest();
+            suppressHistoryPush = false;
             SetStatus(busyStatus, false);
 
             currentRequestCts = new CancellationTokenSource();
@@ -656,6 +659,7 @@ namespace WikiSearch
             {
                 clientApi.Event.EnqueueMainThreadTask(() =>
                 {
+                    suppressHistoryPush = false;
                     SetStatus("Request failed: " + ex.Message, false);
                     clientApi.Logger.Error("[WikiSearch] Request failed: {0}", ex);
                 }, "wikisearch-request-error");
