@@ -717,7 +717,7 @@ internal sealed class WikiPageRenderer {
     }
 
     private static string NormalizeHtmlForXml(string html) {
-        return NamedEntityRegex.Replace((html ?? string.Empty).Replace("&nbsp;", "&#160;"),
+        return NamedEntityRegex.Replace(html ?? string.Empty,
             match => match.Groups[1].Value is "amp" or "lt" or "gt" or "quot" or "apos" ? match.Value : WebUtility.HtmlDecode(match.Value));
     }
 
@@ -769,8 +769,8 @@ internal sealed class WikiPageRenderer {
         foreach (string hardParagraph in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')) {
             if (hardParagraph.Length == 0) {
                 // The HTML is wrapped in a single root because the content may hold several
-                // top-level nodes, which XML does not allow. &nbsp; is replaced, and any other
-                // named entity decoded, because the XML parser only knows the five XML entities.
+                // top-level nodes, which XML does not allow. Named entities such as &nbsp; are
+                // decoded because the XML parser only knows the five XML entities.
                 wrappedLines++;
                 continue;
             }
