@@ -17,7 +17,7 @@ public sealed class WikiSearchModSystem : ModSystem
         base.StartClientSide(api);
         this.dialog = new WikiSearchDialog(api);
         api.Input.RegisterHotKey(
-            "wikisearch-toggle",
+            WikiSearchDialog.HotKeyCode,
             "Toggle Wiki Search window",
             GlKeys.K,
             HotkeyType.CharacterControls,
@@ -25,8 +25,7 @@ public sealed class WikiSearchModSystem : ModSystem
             ctrlPressed: false,
             shiftPressed: false
         );
-        // The code string must match the one registered above.
-        api.Input.SetHotKeyHandler("wikisearch-toggle", ToggleDialog);
+        api.Input.SetHotKeyHandler(WikiSearchDialog.HotKeyCode, ToggleDialog);
     }
 
     public override void Dispose()
@@ -36,7 +35,7 @@ public sealed class WikiSearchModSystem : ModSystem
         base.Dispose();
     }
 
-    private bool ToggleDialog(KeyCombination a)
+    private bool ToggleDialog(KeyCombination keyCombination)
     {
         // Null after Dispose; returning false leaves the key press unhandled.
         if (this.dialog == null) return false;
