@@ -312,10 +312,9 @@ namespace WikiSearch
                 switch (element)
                 {
                     case WikiBoxElement box:
-                        WikiBoxElement boxCopy = box;
-                        // The box is captured so each draw callback keeps its own element; the key
-                        // carries the element index so it stays unique.
-                        composer = composer.AddDynamicCustomDraw(bounds, (ctx, surface, currentBounds) => DrawBox(ctx, currentBounds, boxCopy), $"content-box-{i}");
+                        // Each draw callback captures its own element; the key carries the element
+                        // index so it stays unique.
+                        composer = composer.AddDynamicCustomDraw(bounds, (ctx, surface, currentBounds) => DrawBox(ctx, currentBounds, box), $"content-box-{i}");
                         break;
 
                     case WikiTextElement text:
@@ -328,11 +327,10 @@ namespace WikiSearch
                         break;
 
                     case WikiImageElement image:
-                        WikiImageElement imageCopy = image;
                         // The placeholder draws underneath; the texture is drawn each frame by the
                         // custom render added next.
-                        composer = composer.AddDynamicCustomDraw(bounds, (ctx, surface, currentBounds) => DrawImagePlaceholder(ctx, currentBounds, imageCopy), $"content-imagebg-{i}");
-                        composer = composer.AddCustomRender(bounds, (dt, currentBounds) => RenderImage(imageCopy, currentBounds));
+                        composer = composer.AddDynamicCustomDraw(bounds, (ctx, surface, currentBounds) => DrawImagePlaceholder(ctx, currentBounds, image), $"content-imagebg-{i}");
+                        composer = composer.AddCustomRender(bounds, (dt, currentBounds) => RenderImage(image, currentBounds));
                         break;
                 }
             }
@@ -477,7 +475,7 @@ namespace WikiSearch
         {
             // ConfigureAwait(false) resumes off the game thread, so all GUI and state changes
             // below are queued to the main thread.
-            WikiPageDocument page = await mediaWikiClient.LoadPageAsync(queryOrUrl, token).ConfigureAwait(false);
+            WikiPageDocument? page = await mediaWikiClient.LoadPageAsync(queryOrUrl, token).ConfigureAwait(false);
             clientApi.Event.EnqueueMainThreadTask(() =>
             {
                 if (page == null)
