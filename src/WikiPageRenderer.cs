@@ -53,6 +53,9 @@ internal sealed class WikiPageRenderer {
         }
 
         try {
+            // The HTML is wrapped in a single root because the content may hold several
+            // top-level nodes, which XML does not allow. Named entities such as &nbsp; are
+            // decoded because the XML parser only knows the five XML entities.
             string xml = "<root>" + NormalizeHtmlForXml(page.ContentHtml) + "</root>";
             XDocument parsed = XDocument.Parse(xml, LoadOptions.PreserveWhitespace);
             XElement? contentRoot = FindParserRoot(parsed.Root);
@@ -768,9 +771,6 @@ internal sealed class WikiPageRenderer {
         int wrappedLines = 0;
         foreach (string hardParagraph in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')) {
             if (hardParagraph.Length == 0) {
-                // The HTML is wrapped in a single root because the content may hold several
-                // top-level nodes, which XML does not allow. Named entities such as &nbsp; are
-                // decoded because the XML parser only knows the five XML entities.
                 wrappedLines++;
                 continue;
             }
@@ -965,8 +965,7 @@ internal sealed class WikiPageRenderer {
             // cap wins, so a 500-wide area gives 190 even though 220 is the minimum. For example,
             // a PreferredWidth of 300 in an 800-wide area gives min(300, 304) = 300.
             double width = Math.Min(Math.Max(table.PreferredWidth, 220), contentWidth * 0.38);
-            double innerPadding = BoxPadding;
-            double innerWidth = width - innerPadding * 2;
+            double innerWidth = width - BoxPadding * 2;
             double boxX = contentWidth - width;
             double boxY = Math.Max(currentY, activeFloatBottom);
             double cursorY = boxY + BoxPadding;
@@ -976,7 +975,7 @@ internal sealed class WikiPageRenderer {
             if (!string.IsNullOrWhiteSpace(StripVtml(table.CaptionVtml))) {
                 double captionHeight = EstimateTextHeight(table.CaptionVtml, WikiTextStyle.InfoboxTitle, Math.Max(20, innerWidth - TableCellPadding * 2)) + TableCellPadding * 2;
                 localElements.Add(new WikiBoxElement {
-                    X = boxX + innerPadding,
+                    X = boxX + BoxPadding,
                     Y = cursorY,
                     Width = innerWidth,
                     Height = captionHeight,
@@ -985,7 +984,7 @@ internal sealed class WikiPageRenderer {
                 });
 
                 localElements.Add(new WikiTextElement {
-                    X = boxX + innerPadding + TableCellPadding,
+                    X = boxX + BoxPadding + TableCellPadding,
                     Y = cursorY + TableCellPadding,
                     Width = Math.Max(20, innerWidth - TableCellPadding * 2),
                     Height = Math.Max(20, captionHeight - TableCellPadding * 2),
@@ -1000,7 +999,7 @@ internal sealed class WikiPageRenderer {
                 double rowHeight = MeasureRowHeight(row, innerWidth, true);
                 double rowY = cursorY;
                 int totalWeight = Math.Max(1, row.Cells.Sum(cell => Math.Max(1, cell.ColSpan)));
-                double cellX = boxX + innerPadding;
+                double cellX = boxX + BoxPadding;
                 double unitWidth = innerWidth / totalWeight;
 
                 foreach (TableCellSpec cell in row.Cells) {
@@ -1163,15 +1162,14 @@ internal sealed class WikiPageRenderer {
         }
 
         private static void AddCellContent(List<WikiRenderElement> target, TableCellSpec cell, double x, double y, double width, double height, bool infobox) {
-            double padding = TableCellPadding;
             WikiTextStyle style = infobox
                 ? (cell.IsHeader ? WikiTextStyle.InfoboxTitle : WikiTextStyle.InfoboxCell)
                 : (cell.IsHeader ? WikiTextStyle.TableHeader : WikiTextStyle.TableCell);
 
-            double cursorY = y + padding;
+            double cursorY = y + TableCellPadding;
 
             if (cell.Image != null) {
-                double imageWidth = Math.Min(width - padding * 2, cell.Image.PixelWidth);
+                double imageWidth = Math.Min(width - TableCellPadding * 2, cell.Image.PixelWidth);
                 double imageHeight = imageWidth * cell.Image.PixelHeight / Math.Max(1, cell.Image.PixelWidth);
                 target.Add(new WikiImageElement {
                     X = x + (width - imageWidth) / 2,
@@ -1189,10 +1187,10 @@ internal sealed class WikiPageRenderer {
 
             if (!string.IsNullOrWhiteSpace(StripVtml(cell.Vtml))) {
                 target.Add(new WikiTextElement {
-                    X = x + padding,
+                    X = x + TableCellPadding,
                     Y = cursorY,
-                    Width = Math.Max(20, width - padding * 2),
-                    Height = Math.Max(20, height - (cursorY - y) - padding),
+                    Width = Math.Max(20, width - TableCellPadding * 2),
+                    Height = Math.Max(20, height - (cursorY - y) - TableCellPadding),
                     Vtml = cell.Vtml,
                     Style = style,
                     AnchorId = cell.AnchorId
