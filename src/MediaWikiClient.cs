@@ -497,8 +497,7 @@ namespace WikiSearch
 
                 if (LooksLikeSearchResultsPage(absoluteUrl, html))
                 {
-                    WikiPageDocument? firstResult = await TryLoadFirstSearchResultDocumentAsync(absoluteUrl, html, cancellationToken).ConfigureAwait(false);
-                    return firstResult;
+                    return await TryLoadFirstSearchResultDocumentAsync(absoluteUrl, html, cancellationToken).ConfigureAwait(false);
                 }
 
                 WikiPageDocument document = BuildDocument(absoluteUrl, html);
